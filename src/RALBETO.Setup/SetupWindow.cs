@@ -9,7 +9,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 internal sealed class SetupWindow : InstallWindow {
-  private const string Endpoint = "https://console.product.example/api/desktop-update.php";
+  private static string Endpoint => Environment.GetEnvironmentVariable("RALBETO_ENDPOINT") ?? "https://console.product.example/api/desktop-update.php";
   private readonly TextBox path;
   private readonly Label status;
   private readonly InstallProgress progress;
