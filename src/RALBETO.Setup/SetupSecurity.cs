@@ -35,8 +35,9 @@ internal static class SetupSecurity {
     using (var sha = SHA256.Create())
     using (var stream = File.OpenRead(zip)) {
       if (!string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""), release.Hash, StringComparison.OrdinalIgnoreCase)) throw new IOException("安装包校验失败，文件可能已损坏或被篡改。");
+      stream.Position = 0;
+      using (var archive = new ZipArchive(stream)) archive.ExtractToDirectory(cache);
     }
-    ZipFile.ExtractToDirectory(zip, cache);
     if (!File.Exists(Path.Combine(cache, "RALBETO.Updater.exe"))) throw new IOException("安装包中缺少 RALBETO.Updater.exe。");
   }
 }
