@@ -83,7 +83,7 @@ internal sealed class SetupWindow : InstallWindow {
   }
 
   private async Task InstallAsync() {
-    var cache = null as string;
+    string cache = null;
     var succeeded = false;
     if (busy) return;
     busy = true;
@@ -97,8 +97,7 @@ internal sealed class SetupWindow : InstallWindow {
       if (target == Path.GetPathRoot(target)) throw new IOException("请选择单独的软件文件夹，不要选择磁盘根目录。");
       if (Directory.Exists(target) && Directory.GetFileSystemEntries(target).Length > 0 && !File.Exists(Path.Combine(target, "RALBETO.exe"))) throw new IOException("请选择空文件夹，或已有的 RALBETO 安装目录。");
       ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-      var redirectHandler = new HttpClientHandler { AllowAutoRedirect = false };
-      using var http = new HttpClient(redirectHandler);
+      using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
       http.Timeout = Timeout.InfiniteTimeSpan;
       progress.Indeterminate = true;
       status.Text = "正在获取最新版本…";
